@@ -97,9 +97,12 @@ namespace PelteLin
                                         .Replace("\n", "\\n");
 
                     // A fixed en-US culture keeps '.' as the decimal separator under a Turkish
-                    // locale, where the current culture would misread "1.250".
-                    args.Deger = double.Parse(degerStr, new System.Globalization.CultureInfo("en-US"));
-                    args.Tare = double.Parse(tareStr, new System.Globalization.CultureInfo("en-US"));
+                    // locale, where the current culture would misread "1.250". A field that is not
+                    // a number marks the reading as an error and reads as 0.
+                    args.Error = !double.TryParse(degerStr, new System.Globalization.CultureInfo("en-US"), out var deger)
+                                 | !double.TryParse(tareStr, new System.Globalization.CultureInfo("en-US"), out var tare);
+                    args.Deger = deger;
+                    args.Tare = tare;
 
                     // Byte 0 equal to 1 marks a stable reading.
                     var stable = args.Data[0] == 1;

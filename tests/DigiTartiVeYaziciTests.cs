@@ -69,6 +69,12 @@ namespace PelteLin.Tests
             Assert.False(okunanlar[0].IsStable);
             Assert.Equal(2.5, okunanlar[0].Deger);
 
+            // Past the field's range the weight reads "    inf", which is not a number.
+            Cihaz("inf");
+            var sayiDegil = Oku(terazi, e => true)[0];
+            Assert.True(sayiDegil.Error);
+            Assert.Equal(0, sayiDegil.Deger);
+
             Cihaz(null);
             var hata = Oku(terazi, e => true)[0];
             Assert.True(hata.Error);
