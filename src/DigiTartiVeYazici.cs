@@ -47,7 +47,7 @@ namespace PelteLin
         static extern int SendZero();
 
         [DllImport(DLL_NAME, EntryPoint = "send_tare", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-        static extern int SendTare(string arg0);
+        static extern int SendTare(string tare);
 
         public void Baslat()
         {
